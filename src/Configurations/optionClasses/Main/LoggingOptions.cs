@@ -1,0 +1,5 @@
+namespace valdano.Configurations.optionClasses.Main;
+
+public class LoggingOptions {
+    public int LoggingLevel = int.Parse(Environment.GetEnvironmentVariable("LOGGING_LEVEL") ?? "2");
+}

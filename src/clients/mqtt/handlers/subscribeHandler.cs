@@ -1,0 +1,9 @@
+using MachineDataServiceTypes.Messages.Topics;
+using Serilog;
+
+namespace valdano.clients.mqtt.handlers;
+
+/// <summary>
+/// Callback signature for incoming bridge messages.
+/// </summary>
+public delegate void MessageReceivedHandler(object source, MessageReceivedArgs e);
