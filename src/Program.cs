@@ -72,7 +72,7 @@ namespace valdano
 
             Log.Information("starting up the machine data service");
             _machineDataService = new MachineDataService(mainOptions);
-            await _machineDataService.Start().ConfigureAwait(false);
+            Log.Information(await _machineDataService.Start().ConfigureAwait(false));
 
             // Keeps the process alive; all work runs in event handlers.
             while (true)

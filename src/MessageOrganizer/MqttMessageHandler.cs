@@ -4,12 +4,12 @@ using MachineDataServiceTypes.Payloads.Input;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ILogger = Serilog.ILogger;
-using Serilog = Serilog.Log;
+using SLog = Serilog.Log;
 
 namespace valdano.MessageOrganizer;
 
 public class MqttMessageHandler {
-    private static ILogger Log => Serilog.ForContext<MqttMessageHandler>();
+    private static ILogger Log => SLog.ForContext<MqttMessageHandler>();
     private MqttOptions _mqttOptions;
     private readonly string _traceTopicPrefix;
     private readonly string _requestTopicPrefix;
@@ -126,7 +126,7 @@ public class MqttMessageHandler {
 }
 
 public static class PayloadValidator {
-    private static ILogger Log => Serilog.ForContext<MqttMessageHandler>();
+    private static ILogger Log => SLog.ForContext<MqttMessageHandler>();
 
     public static IPayload? GetDeserializedPayload(string payloadString) {
         try {
@@ -139,7 +139,8 @@ public static class PayloadValidator {
             if ((int)prePayload.ReadType is >= 1 and <= 14)
                 return GetSimplePayload(payload);
 
-            throw new ArgumentException("Invalid Read Type in Payload");
+            Log.Warning("Invalid Read Type in payload " + payloadString + " Message is dropped.");
+            return null;
         } catch (JsonReaderException e) {
             Log.Warning("Was not able to read payload " + payloadString + " Message is dropped. The exception is " +
                       e.Message);

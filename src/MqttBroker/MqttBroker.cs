@@ -2,12 +2,11 @@ using System.Net.Sockets;
 using valdano.clients.mqtt;
 using valdano.Configurations.optionClasses.Main;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;
 using MQTTnet.Protocol;
 using MQTTnet.Server;
 using ILogger = Serilog.ILogger;
-using Serilog = Serilog.Log;
+using SLog = Serilog.Log;
 
 namespace valdano.MqttBroker;
 
@@ -15,7 +14,7 @@ public class MqttBroker : IDisposable {
     private MqttServer _mqttServer;
     public bool IsConnected => _mqttServer.IsStarted;
 
-    private static ILogger Log => Serilog.ForContext<MqttBroker>();
+    private static ILogger Log => SLog.ForContext<MqttBroker>();
     private readonly string _internalClientId;
     private readonly MqttOptions _mqttOptions;
     private Timer? statusTimer;
@@ -23,7 +22,7 @@ public class MqttBroker : IDisposable {
     public int MessageCounter { get; private set; }
     public int ClientsConnected => _clientRights.Count;
 
-    private readonly IManagedMqttClient _mqttClient = new MqttFactory().CreateManagedMqttClient();
+    private readonly IManagedMqttClient _mqttClient = new MqttClientFactory().CreateManagedMqttClient();
     public readonly Dictionary<string, bool> _clientRights = new Dictionary<string, bool>();
     private volatile bool _threadEnable = true;
 
@@ -45,7 +44,7 @@ public class MqttBroker : IDisposable {
             .WithDefaultEndpointPort(_mqttOptions.BrokerPort)
             .Build();
 
-        _mqttServer = new MqttFactory().CreateMqttServer(serverOptions);
+        _mqttServer = new MqttServerFactory().CreateMqttServer(serverOptions);
         _mqttServer.ValidatingConnectionAsync += e => Task.Run(() => OnNewConnection(e));
         _mqttServer.InterceptingPublishAsync += e => Task.Run(() => OnNewMessage(e));
 

@@ -101,6 +101,9 @@ public class MachineClientController : IDisposable
             case ("RealisticMock"):
                 _machineClient = new RealisticMockClient(_machineOptions.ClientSpecificOptions.RealisticMockOptions);
                 break;
+            case ("Ctrl2Mqtt"):
+                _machineClient = new Ctrl2MqttClient(_machineOptions.MachineIp, _machineOptions.ClientSpecificOptions.Ctrl2MqttOptions);
+                break;
             default:
                 Log.Error("The client " + _machineOptions.ClientType +
                           " specified in the Settings is not supported. Shutting down");
@@ -324,9 +327,9 @@ public class MachineClientController : IDisposable
         List<string> idList;
         lock (_subscribedMachineIds)
         {
-            // The list reference is taken under the lock. The loop below then runs without it, and
-            // Subscribe or Unsubscribe can change the same list while the loop runs.
-            idList = _subscribedMachineIds[machineResult.NodeId];
+            // A copy of the list is taken under the lock. The loop below runs on it without the lock,
+            // while Subscribe or Unsubscribe may change the list itself.
+            idList = _subscribedMachineIds[machineResult.NodeId].ToList();
         }
 
         //only publishes to all identifiers if identifiers exists

@@ -1,12 +1,12 @@
 using YamlDotNet.Serialization;
 using valdano.Configurations.optionClasses.Main;
 using ILogger = Serilog.ILogger;
-using Serilog = Serilog.Log;
+using SLog = Serilog.Log;
 
 namespace valdano.Configurations.optionClasses;
 
 public class OptionClient {
-    private static ILogger Log => Serilog.ForContext<OptionClient>();
+    private static ILogger Log => SLog.ForContext<OptionClient>();
 
     public static MainOptions GetOptionsFromFile() {
         var config_file_path = GetConfigFilePath();

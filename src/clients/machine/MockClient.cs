@@ -22,7 +22,7 @@ public class MockClient : IMachineClient
     private readonly Timer _subscriptionTimer;
     public bool IsConnected { get; } = true;
 
-    private volatile bool _sendMessages = false;
+    private volatile bool _sendMessages = true;
     private bool _onlyCreate = false;
     private bool _mockedMessage1Created = false;
     private bool _mockedMessage2Created = false;
@@ -53,7 +53,7 @@ public class MockClient : IMachineClient
     public void Dispose()
     {
         _subscriptionTimer.Dispose();
-        _sendMessages = true;
+        _sendMessages = false;
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ public class MockClient : IMachineClient
         _subscriptionTimer.Stop();
         if (_subscribedItems.Count > 0)
         {
-            foreach (var mockedItem in _subscribedItems)
+            foreach (var mockedItem in _subscribedItems.ToList())
             {
                 var mockedResult = ReadMockData(mockedItem.NodeId);
                 // Stored values are never updated, so almost every random read counts as a change

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;
 using MQTTnet.Packets;
 using MQTTnet.Protocol;
@@ -29,7 +28,7 @@ public class MqttClient : IDisposable
      */
 
     public bool IsConnected => _mqttClient.IsConnected;
-    private readonly IManagedMqttClient _mqttClient = new MqttFactory().CreateManagedMqttClient();
+    private readonly IManagedMqttClient _mqttClient = new MqttClientFactory().CreateManagedMqttClient();
 
 
     public event EventHandler<bool>? ConnectedChanged;
@@ -124,15 +123,12 @@ public class MqttClient : IDisposable
                     var payload = "";
                     try
                     {
-                        // The whole backing array is decoded, ignoring the segment's offset and
-                        // count.
-                        if (e.ApplicationMessage.PayloadSegment.Array != null)
-                            payload = System.Text.Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment.Array);
+                        payload = e.ApplicationMessage.ConvertPayloadToString() ?? "";
                     }
                     catch (ArgumentNullException)
                     {
                         _log.Debug("Payload {A} could not be decoded to a string. Using empty payload",
-                            e.ApplicationMessage.PayloadSegment);
+                            e.ApplicationMessage.Payload);
                         payload = "";
                     }
 

@@ -1,4 +1,3 @@
-using MachineDataServiceTypes.Messages.Topics;
 using Serilog;
 
 namespace valdano.clients.mqtt.handlers;
