@@ -32,7 +32,7 @@ public class BrokerAndSettingsTests
             Assert.Empty(reader.Received("t/reserved/by-service"));
 
             await reader.WaitFor("broker/status/uptime", seconds: 8);
-            Assert.Equal("4", await reader.WaitFor("broker/status/clients"));
+            await reader.WaitFor("broker/status/clients", p => p == "4");
             Assert.NotEmpty(reader.Received("broker/status/messages"));
         }
         finally
