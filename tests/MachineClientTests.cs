@@ -1,7 +1,6 @@
 using MachineDataServiceTypes.Messages.Request;
 using MachineDataServiceTypes.Messages.Result;
 using MachineDataServiceTypes.Payloads.Input;
-using Newtonsoft.Json.Linq;
 using valdano.clients;
 using valdano.Configurations.optionClasses.machineConnection;
 using Xunit;
