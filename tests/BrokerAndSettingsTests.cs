@@ -13,9 +13,9 @@ public class BrokerAndSettingsTests
         var options = new MqttOptions { BrokerIp = "127.0.0.1", BrokerPort = Helpers.FreePort(), Username = "user", Password = "secret" };
         using var broker = new MqttBroker.MqttBroker("machine-data-service-internal", options);
         await broker.StartBroker();
+        using var reader = await MqttProbe.ConnectAsync(options.BrokerPort, new[] { "t/#", "broker/status/#" }, "user", "secret");
         using var serviceClient = new MqttClient(options);
         await serviceClient.StartClient();
-        using var reader = await MqttProbe.ConnectAsync(options.BrokerPort, new[] { "t/#", "broker/status/#" }, "user", "secret");
         using var intruder = await MqttProbe.ConnectAsync(options.BrokerPort, new string[0], "user", "wrong");
         BlacklistedTopics.UpdateBlacklistedTopics(new List<string> { "reserved" });
         try
@@ -39,6 +39,30 @@ public class BrokerAndSettingsTests
         {
             BlacklistedTopics.UpdateBlacklistedTopics(new List<string>());
         }
+    }
+
+    [Fact]
+    public async Task Mqtt_client_restarts_after_consecutive_silent_intervals_only_and_connects_again()
+    {
+        var options = new MqttOptions { BrokerIp = "127.0.0.1", BrokerPort = Helpers.FreePort() };
+        using var broker = new MqttBroker.MqttBroker("machine-data-service-internal", options);
+        await broker.StartBroker();
+        using var requester = await MqttProbe.ConnectAsync(options.BrokerPort, new string[0]);
+        using var client = new MqttClient(options);
+        var changes = new List<(bool Connected, DateTime At)>();
+        client.ConnectedChanged += (_, connected) => { lock (changes) changes.Add((connected, DateTime.UtcNow)); };
+        await client.StartClient(maxZeroMessageIntervals: 2);
+        var started = DateTime.UtcNow;
+        await client.SubscribeToRequestTopic();
+
+        // The health check reports every 5 s: the first interval is silent, a request in the second
+        // starts the count again, so the third and fourth silent intervals lead to the restart.
+        await Task.Delay(started.AddSeconds(7) - DateTime.UtcNow);
+        await requester.PublishAsync("machine-data-service/request/r", "{}");
+        await Helpers.Eventually(() => { lock (changes) return changes.Any(c => !c.Connected); }, 20);
+        lock (changes) Assert.True(changes.First(c => !c.Connected).At > started.AddSeconds(17.5));
+
+        await Helpers.Eventually(() => { lock (changes) return client.IsConnected && changes.Last().Connected; });
     }
 
     [Fact]

@@ -112,11 +112,11 @@ public sealed class RunningService : IDisposable
 
         running.Broker = new MqttBroker.MqttBroker("machine-data-service-internal", options.MqttOptions);
         await running.Broker.StartBroker();
-        await Helpers.Eventually(() => running.Broker.IsConnected);
-        running.Service = new MachineDataService(options);
-        await running.Service.Start();
+        // The broker counts as started before it listens; the probe's connect waits until it does.
         running.Probe = await MqttProbe.ConnectAsync(running.Port,
             new[] { "machine-data-service/#", "ctrl2mqttbridge/#" });
+        running.Service = new MachineDataService(options);
+        await running.Service.Start();
         return running;
     }
 

@@ -203,6 +203,8 @@ public class MqttClient : IDisposable
 
                         if (_dataPointsInInterval == 0)
                             zeroMessageCount++;
+                        else
+                            zeroMessageCount = 0;
                         
                         // With no subscriptions, silence is expected, so the restart check is
                         // skipped.
@@ -212,11 +214,12 @@ public class MqttClient : IDisposable
                         }
                         else if (zeroMessageCount >= maxZeroMessageIntervalsBeforeReconnecting && maxZeroMessageIntervalsBeforeReconnecting != -1)
                         {
-                            // For example, 3 silent intervals of 5000 ms give 15 s. The count is
-                            // never reset, so once over the limit every later report stops the
-                            // client again.
+                            // For example, 3 silent intervals of 5000 ms in a row give 15 s. The
+                            // count starts again after each restart.
                             _log.Warning($"Mqtt client did not receive any messages for the last {zeroMessageCount * interval / 1000} seconds for {_subscribedTopics.Count} topics. Restarting the client.");
                             await _mqttClient.StopAsync(true);
+                            await _mqttClient.StartAsync(_options);
+                            zeroMessageCount = 0;
                         }
 
                         _lastHealthUpdateTime = 0;
