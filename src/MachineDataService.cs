@@ -102,6 +102,9 @@ namespace valdano
 					return "MachineDataService is disabled. Stopping.";
 				}
 
+				// Clients that Reload built for these options are released as well.
+				_mqttClient?.Dispose();
+				_machineClientController?.Dispose();
 				Log.Warning("MachineDataService is disabled. Not starting.");
 				return "MachineDataService is disabled. Not starting.";
 			}
@@ -112,8 +115,8 @@ namespace valdano
 				return "MachineDataService is already running. Not starting.";
 			}
 
-			// Any controller left from Reload or an earlier start is disposed before a new one
-			// replaces it.
+			// Any controller or MQTT client left from Reload or an earlier start is disposed before
+			// a new one replaces it.
 			_machineClientController?.Dispose();
 			_machineClientController = new valdano.clients.MachineClientController(_mainOptions.MachineOptions);
 			await _machineClientController.StartAsync();
@@ -124,6 +127,7 @@ namespace valdano
 				_machineClientController.NewMachineMessageNotification += _machineAlarmService.GotMachineAlarmMessage;
 			}
 
+			_mqttClient?.Dispose();
 			_mqttClient = new valdano.clients.mqtt.MqttClient(_mainOptions.MqttOptions);
 			await _mqttClient.StartClient();
 

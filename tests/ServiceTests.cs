@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.NetworkInformation;
 using Newtonsoft.Json.Linq;
 using valdano.Configurations.optionClasses.Main;
 using Xunit;
@@ -64,10 +65,14 @@ public class ServiceTests
         await running.Probe.WaitFor("machine-data-service/result/alarms/ids", p => p == "{\"Ids\":[\"alarms/nck_8084\"]}", 15);
     }
 
+    private static int BrokerConnections(int port) => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+        .Count(c => c.LocalEndPoint.Port == port && c.State == TcpState.Established);
+
     [Fact]
-    public async Task Reload_serves_requests_with_the_new_client_type_and_shows_it_in_the_status()
+    public async Task Reload_serves_requests_with_the_new_client_type_shows_it_in_the_status_and_keeps_one_client()
     {
         using var running = await RunningService.StartAsync("RealisticMock");
+        var connections = BrokerConnections(running.Port);
         var options = new MainOptions { MqttOptions = running.Options.MqttOptions };
         options.MachineOptions.ClientType = "Mock";
 
@@ -76,6 +81,11 @@ public class ServiceTests
         await running.Probe.WaitFor("machine-data-service/status", p => p.Contains("\"Mock\""));
         var result = await running.Request("after-reload", "{\"ReadType\":\"Last_Value\",\"Source\":\"nck/program/name\"}");
         Assert.True(double.TryParse((string)result["Values"]![0]!["Value"], out _));
+        await Helpers.Eventually(() => BrokerConnections(running.Port) == connections);
+
+        // Reloaded as disabled, the service keeps no connection of its own.
+        await running.Service.Reload(new MainOptions { MqttOptions = running.Options.MqttOptions, Enabled = false });
+        await Helpers.Eventually(() => BrokerConnections(running.Port) == connections - 1);
     }
 
     [Fact]
