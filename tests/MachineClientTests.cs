@@ -1,3 +1,4 @@
+using System.Globalization;
 using MachineDataServiceTypes.Messages.Request;
 using MachineDataServiceTypes.Messages.Result;
 using MachineDataServiceTypes.Payloads.Input;
@@ -23,10 +24,22 @@ public class MachineClientTests
         var speeds = new List<object>();
         controller.NewMachineDataNotification += (_, result) => { lock (speeds) speeds.Add(result.Values[0].Value); };
 
-        await controller.StartAsync();
+        // The dataset is read under a culture with a decimal comma; its numbers have a point.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            await controller.StartAsync();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         controller.Subscribe(Subscribe("nck/spindle/speed", "replay"));
 
         Assert.True(File.Exists(Path.Combine(realisticMockOptions.MockDataFolder, "sample.csv")));
+        var position = controller.ReadItems(new DataRequest(new Payload { ReadType = ReadType.Last_Value, Source = "nck/axis/x/position" }, "x"));
+        Assert.InRange((double)position!.Values[0].Value, 10.5, 21.75);
         await Helpers.Eventually(() => { lock (speeds) return speeds.Distinct().Count() >= 4; });
         Assert.All(speeds, speed => Assert.IsType<int>(speed));
     }

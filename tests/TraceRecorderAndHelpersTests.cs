@@ -1,3 +1,4 @@
+using System.Globalization;
 using valdano.clients.machine;
 using Xunit;
 
@@ -58,5 +59,16 @@ public class TraceRecorderAndHelpersTests
         Assert.Equal("1.5", DataTypeHelpers.GetStringFromDataObject(1.5));
         Assert.Equal("1,2", DataTypeHelpers.GetStringFromDataObject(new[] { 1, 2 }));
         Assert.Equal("null", DataTypeHelpers.GetStringFromDataObject(null));
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(1.5, DataTypeHelpers.GetObjectFromString("1.5"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

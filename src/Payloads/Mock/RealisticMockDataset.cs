@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using Serilog;
 
 namespace valdano.Payloads.Mock;
@@ -107,14 +108,14 @@ public class RealistMockDataset {
                             var value = f.Substring(1, f.Length - 2).Split(',');
                             if (value.All(a => int.TryParse(a, out _)))
                                 return typeof(int[]);
-                            if (value.All(a => double.TryParse(a, out _)))
+                            if (value.All(a => double.TryParse(a, CultureInfo.InvariantCulture, out _)))
                                 return typeof(double[]);
                             if (value.All(a => bool.TryParse(a, out _)))
                                 return typeof(bool[]);
                             return typeof(string[]);
                         }
 
-                        if (f.Contains('.') && double.TryParse(f, out _))
+                        if (f.Contains('.') && double.TryParse(f, CultureInfo.InvariantCulture, out _))
                             return typeof(double);
                         if (int.TryParse(f, out _))
                             return typeof(int);
@@ -140,7 +141,7 @@ public class RealistMockDataset {
                         arrayElements = Array.ConvertAll(arrayElements, s => s.Replace("\'", ""));
 
                         if (type == typeof(double[]))
-                            return Array.ConvertAll(arrayElements, double.Parse);
+                            return Array.ConvertAll(arrayElements, s => double.Parse(s, CultureInfo.InvariantCulture));
                         if (type == typeof(int[]))
                             return Array.ConvertAll(arrayElements, int.Parse);
                         if (type == typeof(bool[]))
@@ -148,7 +149,7 @@ public class RealistMockDataset {
                         return arrayElements;
                     }
 
-                    return Convert.ChangeType(f, type);
+                    return Convert.ChangeType(f, type, CultureInfo.InvariantCulture);
                 }).ToList();
 
                 _records.Add(new RealisticMockRecord(values, _headers));

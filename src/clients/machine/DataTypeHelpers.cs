@@ -25,11 +25,11 @@ public class DataTypeHelpers
                 {
                     valToSend = convertedBool;
                 }
-                else if (int.TryParse(value, out var convertedInt))
+                else if (int.TryParse(value, CultureInfo.InvariantCulture, out var convertedInt))
                 {
                     valToSend = convertedInt;
                 }
-                else if (double.TryParse(value, out var convertedDouble))
+                else if (double.TryParse(value, CultureInfo.InvariantCulture, out var convertedDouble))
                 {
                     valToSend = convertedDouble;
                 }
