@@ -19,7 +19,8 @@ public class MqttBroker : IDisposable {
     private readonly MqttOptions _mqttOptions;
     private Timer? statusTimer;
     public DateTime StartTime { get; }
-    public int MessageCounter { get; private set; }
+    private int _messageCounter;
+    public int MessageCounter => _messageCounter;
     public int ClientsConnected => _clientRights.Count;
 
     private readonly IManagedMqttClient _mqttClient = new MqttClientFactory().CreateManagedMqttClient();
@@ -136,7 +137,8 @@ public class MqttBroker : IDisposable {
 
     private void OnNewMessage(InterceptingPublishEventArgs context) {
         context.ProcessPublish = true;
-        _clientRights.TryGetValue(context.ClientId, out var hasRights);
+        bool hasRights;
+        lock (_newConnectionLock) _clientRights.TryGetValue(context.ClientId, out hasRights);
         if (context.ClientId == _internalClientId && hasRights) context.ProcessPublish = true;
         else {
             if (!hasRights) {
@@ -157,7 +159,7 @@ public class MqttBroker : IDisposable {
             return;
         }
 
-        MessageCounter++;
+        Interlocked.Increment(ref _messageCounter);
     }
 
     public void Dispose() {
