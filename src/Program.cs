@@ -83,6 +83,7 @@ namespace valdano
 
         public static void StopProgram()
         {
+            Log.CloseAndFlush();
             Environment.Exit(0);
         }
 

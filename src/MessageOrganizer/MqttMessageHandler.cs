@@ -36,7 +36,7 @@ public class MqttMessageHandler {
 
     private IRequest? ProcessTraceRequests(string topic, string payload)
     {
-        var subTopic = topic.Substring(_traceTopicPrefix.Length + 1);
+        var subTopic = topic.Length > _traceTopicPrefix.Length ? topic.Substring(_traceTopicPrefix.Length + 1) : "";
         
         if (subTopic.StartsWith("init")) return new TraceRequest(RequestType.Trace_init);
         if (subTopic.StartsWith("disconnect")) return new TraceRequest(RequestType.Trace_disconnect);

@@ -172,7 +172,7 @@ public class MachineClientController : IDisposable
     #region Brokering
 
     /// <summary>
-    /// Exactly one machine id is expected. Only Ids[0] is used, and with no ids that index throws.
+    /// Exactly one machine id is expected; a request with none or several is dropped.
     /// </summary>
     public void Subscribe(Request.DataRequest dataRequest)
     {
@@ -184,6 +184,7 @@ public class MachineClientController : IDisposable
         {
             Log.Error("the subscribe request with identifier {A} is invalid. More then one machine id specified",
                 dataRequest.Identifier);
+            return;
         }
 
         // Acquire lock on `_subscribedMachineIds`, because we want to ensure that MQTT messages (see method `GotSubscribeMessage`) will be sent
@@ -258,6 +259,7 @@ public class MachineClientController : IDisposable
         {
             Log.Warning("the subscribe request with identifier " + dataRequest.Identifier +
                         " is invalid. More then one machine id specified");
+            return;
         }
 
         //Locking the Dict to prevent conflicts of SubscribedMachineIds
@@ -295,40 +297,35 @@ public class MachineClientController : IDisposable
     //handels the sub notification and forwards it to the broker
     private void GotSubscribeMessage(object? source, Result.MachineResult machineResult)
     {
-        // If by chance the machine client implementation still sends subscribe messages, even
-        // after we've terminated the subscription and removed its key in `_subscribedMachineIds`,
-        // we need to check that and not access the dict with the given key anymore.
-        if (!_subscribedMachineIds.ContainsKey(machineResult.NodeId))
-        {
-            // Values for an id with no entry trigger an unsubscribe. This check runs outside the
-            // lock.
-            var ret = _machineClient.Unsubscribe(machineResult.NodeId);
-            Log.Information("got subscribe message for id " + machineResult.NodeId +
-                            ", but no one is subscribed to it. Removing the subscribe");
-            if (ret == ReturnValues.Success)
-            {
-                lock (_subscribedMachineIds)
-                {
-                    _subscribedMachineIds.Remove(machineResult.NodeId);
-                }
-            }
-            else
-            {
-                Log.Warning("failed to remove subscribe to id " + machineResult.NodeId);
-            }
-
-            return;
-        }
-
-        // Acquire lock for `_subscribedMachineIds` and send `IdentifierList`.
-        // `IdentifierList` must be taken out of lock after obtaining the IdList (reference), because the updating
-        // of the value (proper iteration process) should itself not require the lock,
-        // because it takes longer and might block the initial answer and ignore the answer.
         List<string> idList;
         lock (_subscribedMachineIds)
         {
-            // A copy of the list is taken under the lock. The loop below runs on it without the lock,
-            // while Subscribe or Unsubscribe may change the list itself.
+            // If by chance the machine client implementation still sends subscribe messages, even
+            // after we've terminated the subscription and removed its key in `_subscribedMachineIds`,
+            // we need to check that and not access the dict with the given key anymore.
+            if (!_subscribedMachineIds.ContainsKey(machineResult.NodeId))
+            {
+                // Values for an id with no entry trigger an unsubscribe. The check and the removal
+                // hold the lock, so a subscription made meanwhile is not removed.
+                var ret = _machineClient.Unsubscribe(machineResult.NodeId);
+                Log.Information("got subscribe message for id " + machineResult.NodeId +
+                                ", but no one is subscribed to it. Removing the subscribe");
+                if (ret == ReturnValues.Success)
+                {
+                    _subscribedMachineIds.Remove(machineResult.NodeId);
+                }
+                else
+                {
+                    Log.Warning("failed to remove subscribe to id " + machineResult.NodeId);
+                }
+
+                return;
+            }
+
+            // `IdentifierList` is copied under the same lock as the check above, so the id cannot
+            // go away in between. The updating (proper iteration process) itself runs without the
+            // lock, because it takes longer and might block the initial answer and ignore the
+            // answer; Subscribe or Unsubscribe may change the list itself meanwhile.
             idList = _subscribedMachineIds[machineResult.NodeId].ToList();
         }
 

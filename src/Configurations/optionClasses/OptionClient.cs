@@ -48,7 +48,7 @@ public class OptionClient {
                 .Build();
             using (var streamReader = new StreamReader(fullPath)) {
                 var deseralizedObject = deserializer.Deserialize<T>(streamReader);
-                if (silent) Log.Debug($"found these options:\n{deseralizedObject}");
+                if (!silent) Log.Debug($"found these options:\n{deseralizedObject}");
 
                 return deseralizedObject ?? new T();
             }

@@ -75,9 +75,9 @@ namespace valdano.Services.MachineAlarm
 			// skipped with a warning, so the result may be empty.
 			foreach (string messageToGet in request.Ids)
 			{
-				if (_messageCache.ContainsKey(messageToGet))
+				if (_messageCache.TryGetValue(messageToGet, out MachineAlarmMessage cachedMessage))
 				{
-					messageList.Add(_messageCache[messageToGet]);
+					messageList.Add(cachedMessage);
 				}
 				else
 				{

@@ -219,8 +219,6 @@ public class Ctrl2MqttClient : BridgeConnection, IMachineClient
                 }
                 catch { }
 
-                Disconnect();
-
                 try
                 {
                     // Stops the timer first so no reconnect callback runs after Disconnect.
@@ -228,6 +226,8 @@ public class Ctrl2MqttClient : BridgeConnection, IMachineClient
                     t_Connection?.Dispose();
                 }
                 catch { }
+
+                Disconnect();
             }
         }
 

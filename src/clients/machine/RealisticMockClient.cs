@@ -69,8 +69,8 @@ public class RealisticMockClient : IMachineClient
     public void Dispose()
     {
         Log.Debug($"Disposing {nameof(RealisticMockClient)}");
-        _recordIntervalTimer.Stop();
-        _recordIntervalTimer.Dispose();
+        _recordIntervalTimer?.Stop();
+        _recordIntervalTimer?.Dispose();
         Log.Debug($"Disposed {nameof(RealisticMockClient)}");
     }
 

@@ -41,9 +41,8 @@ public class SinumerikSdkOptions
 
         public override string ToString()
         {
-            // Masks the password so these options can be logged. The list is interpolated
-            // directly, so only its type name appears in the output.
-            return $"SshConnectionoptions: \nUsername: {Username}\nPassword:***\nGudFilesToRead{GudFilesToRead}";
+            // Masks the password so these options can be logged.
+            return $"SshConnectionoptions: \nUsername: {Username}\nPassword:***\nGudFilesToRead{string.Join(", ", GudFilesToRead)}";
         }
     }
 }
