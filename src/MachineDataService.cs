@@ -8,6 +8,7 @@ using MachineDataServiceTypes.Messages.Request;
 using MachineDataServiceTypes.Messages.Result;
 using Serilog;
 using SLog = Serilog.Log;
+using valdano.clients.machine;
 using valdano.clients.mqtt;
 using valdano.clients.mqtt.handlers;
 using Newtonsoft.Json;
@@ -79,7 +80,7 @@ namespace valdano
 				_machineClientController.NewMachineMessageNotification += _machineAlarmService.GotMachineAlarmMessage;
 			}
 
-			if (_mainOptions.MachineOptions.ClientType == "OperateNet")
+			if (_mainOptions.MachineOptions.ClientType == ClientType.OperateNet)
 			{
 				_traceRecorder = new TraceRecorder(PublishTraceResult);
 			}
@@ -174,7 +175,7 @@ namespace valdano
 
 			// Tracing is only available with the "OperateNet" client type; the recorder and its
 			// topic exist only then.
-			if (_mainOptions.MachineOptions.ClientType == "OperateNet")
+			if (_mainOptions.MachineOptions.ClientType == ClientType.OperateNet)
 			{
                 Log.Debug("Subscribing to trace topic");
 				_traceRecorder = new TraceRecorder(PublishTraceResult);
@@ -257,7 +258,7 @@ namespace valdano
 					// Trace commands are ignored unless the client type is "OperateNet", since the
 					// recorder is not created otherwise.
 					case RequestType.InitTrace:
-						if (_mainOptions.MachineOptions.ClientType == "OperateNet")
+						if (_mainOptions.MachineOptions.ClientType == ClientType.OperateNet)
 						{
 							_traceRecorder.Init();
 						}
@@ -267,25 +268,25 @@ namespace valdano
 						}
 						break;
 					case RequestType.SetupTrace:
-						if (_mainOptions.MachineOptions.ClientType == "OperateNet")
+						if (_mainOptions.MachineOptions.ClientType == ClientType.OperateNet)
 						{
 							_traceRecorder.Setup(((TraceSetupRequest)request).xml);
 						}
 						break;
 					case RequestType.StartTrace:
-						if (_mainOptions.MachineOptions.ClientType == "OperateNet")
+						if (_mainOptions.MachineOptions.ClientType == ClientType.OperateNet)
 						{
 							_traceRecorder.Start();
 						}
 						break;
 					case RequestType.StopTrace:
-						if (_mainOptions.MachineOptions.ClientType == "OperateNet")
+						if (_mainOptions.MachineOptions.ClientType == ClientType.OperateNet)
 						{
 							_traceRecorder.Stop();
 						}
 						break;
 					case RequestType.DisconnectTrace:
-						if (_mainOptions.MachineOptions.ClientType == "OperateNet")
+						if (_mainOptions.MachineOptions.ClientType == ClientType.OperateNet)
 						{
 							_traceRecorder.Disconnect();
 						}

@@ -95,13 +95,13 @@ public class MachineClientController : IDisposable
 
         switch (_machineOptions.ClientType)
         {
-            case ("Mock"):
+            case ClientType.Mock:
                 _machineClient = new MockClient(_machineOptions.ClientSpecificOptions.MockOptions);
                 break;
-            case ("RealisticMock"):
+            case ClientType.RealisticMock:
                 _machineClient = new RealisticMockClient(_machineOptions.ClientSpecificOptions.RealisticMockOptions);
                 break;
-            case ("Ctrl2Mqtt"):
+            case ClientType.Ctrl2Mqtt:
                 _machineClient = new Ctrl2MqttClient(_machineOptions.MachineIp, _machineOptions.ClientSpecificOptions.Ctrl2MqttOptions);
                 break;
             default:
