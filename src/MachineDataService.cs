@@ -329,7 +329,7 @@ namespace valdano
 						string topic = $"{_mainOptions.MqttOptions.Ctrl2MqttTopic}/{ctrl2msgType}/{machineValue.Name}";
 						// Commas become dots so a value such as "12,5" is sent as "12.5" to old
 						// consumers.
-						string payloadForDeprecatedTopic = machineValue.Value?.ToString().Replace(',', '.') ?? null;
+						string payloadForDeprecatedTopic = machineValue.Value?.ToString().Replace(',', '.');
 						Log.Debug("publishing {A} on topic {B}", payloadForDeprecatedTopic, topic);
 						_mqttClient.Publish(topic, payloadForDeprecatedTopic);
 					}
@@ -394,7 +394,7 @@ namespace valdano
 		/// Status is retained with QoS 1 so a client that subscribes later still sees the last
 		/// status.
 		/// </summary>
-		private void PublishStatus(object a, MachineDataServiceStatus status)
+		private void PublishStatus(object source, MachineDataServiceStatus status)
 		{
 			_mqttClient?.Publish($"{_mainOptions.MqttOptions.GeneralMachineDataServiceTopic}/status", status.ToJson(), 1, true);
 		}

@@ -150,10 +150,10 @@ public class MachineClientController : IDisposable
         try
         {
             Log.Debug($"Trying to read {dataRequest.Ids.Count} items");
-            var tmp = _machineClient.ReadItems(dataRequest.Ids);
+            var machineResults = _machineClient.ReadItems(dataRequest.Ids);
             // First() throws on an empty result. The catch below turns that into a null return.
-            Log.Debug($"Read {tmp.First().Value} from {tmp.First().NodeId}");
-            return new Result.DataResult(tmp, DateTimeOffset.Now.ToUnixTimeMilliseconds(), dataRequest.Identifier);
+            Log.Debug($"Read {machineResults.First().Value} from {machineResults.First().NodeId}");
+            return new Result.DataResult(machineResults, DateTimeOffset.Now.ToUnixTimeMilliseconds(), dataRequest.Identifier);
         }
         catch (ArgumentException e)
         {

@@ -66,14 +66,14 @@ public class MockClient : IMachineClient
         while (_sendMessages)
         {
             await Task.Delay(5000);
-            var _alarmStatus = _onlyCreate ? MachineAlarmMessage.AlarmStatus.Create :
+            var alarmStatus = _onlyCreate ? MachineAlarmMessage.AlarmStatus.Create :
                 _mockedMessage1Created ? MachineAlarmMessage.AlarmStatus.Delete :
                 MachineAlarmMessage.AlarmStatus.Create;
             if (!_onlyCreate) _mockedMessage1Created = !_mockedMessage1Created;
 
             var mockedMessage = new MachineAlarmMessage()
             {
-                Status = _alarmStatus,
+                Status = alarmStatus,
                 Source = "nck",
                 Area = "NCK > General Alarms",
                 Id = 2001,
@@ -84,14 +84,14 @@ public class MockClient : IMachineClient
 
             // Create second Message
             await Task.Delay(2300);
-            var _alarmStatus2 = _onlyCreate ? MachineAlarmMessage.AlarmStatus.Create :
+            var alarmStatus2 = _onlyCreate ? MachineAlarmMessage.AlarmStatus.Create :
                 _mockedMessage2Created ? MachineAlarmMessage.AlarmStatus.Delete :
                 MachineAlarmMessage.AlarmStatus.Create;
             if (!_onlyCreate) _mockedMessage2Created = !_mockedMessage2Created;
 
             var mockedMessage2 = new MachineAlarmMessage()
             {
-                Status = _alarmStatus2,
+                Status = alarmStatus2,
                 Source = "nck",
                 Area = "NCK > General Alarms",
                 Id = 8084,
