@@ -3,6 +3,6 @@ using Serilog;
 namespace valdano.clients.mqtt.handlers;
 
 /// <summary>
-/// Callback signature for incoming bridge messages.
+/// Callback signature for incoming MQTT messages.
 /// </summary>
 public delegate void MessageReceivedHandler(object source, MessageReceivedArgs e);
