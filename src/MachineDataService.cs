@@ -8,6 +8,7 @@ using MachineDataServiceTypes.Messages.Request;
 using MachineDataServiceTypes.Messages.Result;
 using Serilog;
 using SLog = Serilog.Log;
+using valdano.clients;
 using valdano.clients.machine;
 using valdano.clients.mqtt;
 using valdano.clients.mqtt.handlers;
@@ -29,8 +30,8 @@ namespace valdano
 		private static ILogger Log => SLog.ForContext<MachineDataService>();
 
 		private static MachineDataService _instance;
-		private valdano.clients.MachineClientController _machineClientController;
-		private valdano.clients.mqtt.MqttClient _mqttClient;
+		private MachineClientController _machineClientController;
+		private MqttClient _mqttClient;
 		private readonly MqttMessageHandler _mqttMessageHandler;
 		private MachineAlarmService _machineAlarmService;
 
@@ -68,10 +69,10 @@ namespace valdano
 			Dispose();
             
 			CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-			_machineClientController = new valdano.clients.MachineClientController(_mainOptions.MachineOptions);
+			_machineClientController = new MachineClientController(_mainOptions.MachineOptions);
 			await _machineClientController.StartAsync();
 
-			_mqttClient = new valdano.clients.mqtt.MqttClient(_mainOptions.MqttOptions);
+			_mqttClient = new MqttClient(_mainOptions.MqttOptions);
 			await _mqttClient.StartClient();
 
 			_machineAlarmService = new MachineAlarmService();
@@ -119,7 +120,7 @@ namespace valdano
 			// Any controller or MQTT client left from Reload or an earlier start is disposed before
 			// a new one replaces it.
 			_machineClientController?.Dispose();
-			_machineClientController = new valdano.clients.MachineClientController(_mainOptions.MachineOptions);
+			_machineClientController = new MachineClientController(_mainOptions.MachineOptions);
 			await _machineClientController.StartAsync();
 
 			_machineAlarmService = new MachineAlarmService();
@@ -129,7 +130,7 @@ namespace valdano
 			}
 
 			_mqttClient?.Dispose();
-			_mqttClient = new valdano.clients.mqtt.MqttClient(_mainOptions.MqttOptions);
+			_mqttClient = new MqttClient(_mainOptions.MqttOptions);
 			await _mqttClient.StartClient();
 
 			// Subscriptions and publishes below need a live broker connection, so startup waits
