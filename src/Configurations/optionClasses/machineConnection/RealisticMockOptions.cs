@@ -3,7 +3,7 @@ namespace valdano.Configurations.optionClasses.machineConnection;
 public class RealisticMockOptions
 {
     /// <summary>
-    /// Record interval for the replayed mock data, in milliseconds if the name holds. The default
+    /// Record interval for the replayed mock data, in milliseconds. The default
     /// is 1000.
     /// </summary>
     public int RecordInterval { get; set; } = 1000;
